@@ -311,7 +311,9 @@ namespace VpnClient.Services
             }
 
             // 2. Solicitud de contraseña o passcode OTP
-            if (Regex.IsMatch(text, @"(?:Password|Contraseña|Passcode|Response|Pin|Clave|Token|Challenge)\s*:\s*$", RegexOptions.IgnoreCase))
+            // Anchored at the start of the line: openconnect's prompts begin their line, while
+            // "Got CONNECT response:" must not be taken for one.
+            if (Regex.IsMatch(text, @"^(?:Password|Contraseña|Passcode|Response|Pin|Clave|Token|Challenge)\s*:\s*$", RegexOptions.IgnoreCase))
             {
                 // Only one answer is given per connection. A second prompt of these kinds, or one
                 // after a login failure, is treated as rejected credentials and disconnects.

@@ -299,9 +299,11 @@ namespace VpnClient.Services
         {
             if (_process == null || _process.HasExited) return false;
 
-            // 1. Validar certificado de servidor (openconnect 9.x)
+            // 1. Validar certificado de servidor (openconnect 9.x pregunta "Enter 'yes' to accept,
+            // 'no' to abort; anything else to view:")
             if (Regex.IsMatch(text, @"(?:Accept|Trust)\s+certificate.*?\?\s*\(yes\/no\)", RegexOptions.IgnoreCase) ||
-                Regex.IsMatch(text, @"\(yes\/no\)\s*:\s*$", RegexOptions.IgnoreCase))
+                Regex.IsMatch(text, @"\(yes\/no\)\s*:\s*$", RegexOptions.IgnoreCase) ||
+                Regex.IsMatch(text, @"Enter 'yes' to accept, 'no' to abort; anything else to view:\s*$", RegexOptions.IgnoreCase))
             {
                 RaiseOutput(text.TrimEnd());
                 SendInputLine("no");

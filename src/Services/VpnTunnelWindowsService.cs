@@ -194,7 +194,7 @@ public sealed class VpnTunnelWindowsService : ServiceBase
 
     private void OnVpnUnexpectedlyDisconnected()
     {
-        SendToClient("UNEXPECTED_DISCONNECT");
+        SendToClient("UNEXPECTED_DISCONNECT|");
     }
 
     private void OnVpnGroupPromptReceived(List<string> groups, TaskCompletionSource<string> tcs)

@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-if ! dpkg -s openconnect ocserv gnutls-bin >/dev/null 2>&1; then
+if ! [ -x /usr/sbin/openconnect ] || ! [ -x /usr/sbin/ocserv ] || ! [ -x /usr/bin/certtool ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openconnect ocserv gnutls-bin >/dev/null
 fi

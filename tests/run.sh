@@ -18,6 +18,7 @@ ns=vpnclient-tests
 work=$(mktemp -d)
 ca_file=/usr/local/share/ca-certificates/vpnclient-tests-ca.crt
 cleanup() {
+  set +e
   [ -n "${ocserv_pid:-}" ] && kill "$ocserv_pid" 2>/dev/null && wait "$ocserv_pid" 2>/dev/null
   ip netns del "$ns" 2>/dev/null
   rm -rf "/etc/netns/$ns" "$work" "$ca_file"

@@ -75,11 +75,12 @@ auto-select-group = false
 CONF
 ip netns exec "$ns" ocserv -c ocserv.conf -f > ocserv.log 2>&1 &
 ocserv_pid=$!
+gateway_listens() { ip netns exec "$ns" bash -c 'exec 3<>/dev/tcp/127.0.0.1/443' 2>/dev/null; }
 for _ in $(seq 50); do
-  ip netns exec "$ns" bash -c 'exec 3<>/dev/tcp/127.0.0.1/443' 2>/dev/null && break
+  gateway_listens && break
   sleep 0.2
 done
-ip netns exec "$ns" bash -c 'exec 3<>/dev/tcp/127.0.0.1/443' || { cat ocserv.log; exit 1; }
+gateway_listens || { cat ocserv.log; exit 1; }
 cd - >/dev/null
 
 # BinaryExtractorService busca openconnect.exe en PATH; LocalApplicationData es XDG_DATA_HOME.

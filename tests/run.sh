@@ -72,6 +72,8 @@ cisco-client-compat = true
 select-group = MELSARIX
 select-group = CGN
 auto-select-group = false
+# Aviso previo al inicio de sesión que empieza como una pregunta de openconnect.
+pre-login-banner = "Clave: la misma de su correo institucional"
 CONF
 ip netns exec "$ns" ocserv -c ocserv.conf -f > ocserv.log 2>&1 &
 ocserv_pid=$!

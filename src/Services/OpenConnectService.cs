@@ -123,12 +123,16 @@ namespace VpnClient.Services
             // Copied so each reader keeps this connection's token after a later connect replaces
             // _streamCts.
             var tokenCopy = _streamCts.Token;
+            // Taken now: a process that exits at once is released by OnProcessExited before the
+            // reader tasks run, while its output still waits in the pipes.
+            var standardOutput = _process.StandardOutput;
+            var standardError = _process.StandardError;
 
             // Tarea de lectura de la salida estándar (STDOUT)
-            _ = Task.Run(async () => await ReadStreamLoopAsync(_process.StandardOutput, false, tokenCopy), tokenCopy);
+            _ = Task.Run(async () => await ReadStreamLoopAsync(standardOutput, false, tokenCopy), tokenCopy);
 
             // Tarea de lectura de la salida de error estándar (STDERR)
-            _ = Task.Run(async () => await ReadStreamLoopAsync(_process.StandardError, true, tokenCopy), tokenCopy);
+            _ = Task.Run(async () => await ReadStreamLoopAsync(standardError, true, tokenCopy), tokenCopy);
         }
 
         /// <summary>
@@ -188,7 +192,8 @@ namespace VpnClient.Services
 
         /// <summary>
         /// Reads in chunks rather than whole lines, because openconnect's prompts end without a
-        /// newline and would otherwise never be seen.
+        /// newline and would otherwise never be seen. Reads on after the process exits, until the
+        /// pipe is drained, so its last lines are still shown and parsed.
         /// </summary>
         private async Task ReadStreamLoopAsync(StreamReader reader, bool isError, CancellationToken token)
         {
@@ -197,7 +202,7 @@ namespace VpnClient.Services
 
             try
             {
-                while (!token.IsCancellationRequested && _process != null && !_process.HasExited)
+                while (!token.IsCancellationRequested)
                 {
                     var bytesRead = await reader.ReadAsync(buffer, 0, buffer.Length);
                     if (bytesRead <= 0) break;
@@ -228,8 +233,10 @@ namespace VpnClient.Services
                             lineBuilder.Append(c);
                             var currentLine = lineBuilder.ToString();
 
-                            // Comprobar si es un prompt interactivo de OpenConnect (finaliza sin salto de línea)
-                            if (CheckInteractivePrompt(currentLine))
+                            // Comprobar si es un prompt interactivo de OpenConnect (finaliza sin salto de línea).
+                            // Only at the end of what was read: a prompt is the last thing openconnect
+                            // writes before it waits, while a line that merely begins like one goes on.
+                            if (i == bytesRead - 1 && CheckInteractivePrompt(currentLine))
                             {
                                 lineBuilder.Clear();
                             }
@@ -514,14 +521,19 @@ namespace VpnClient.Services
         /// </summary>
         private void OnProcessExited(object? sender, EventArgs e)
         {
-            // Gives -1 when the process object has already been released.
-            var exitCode = _process?.ExitCode ?? -1;
+            // A late call for a process that a disconnect already released, or that a new
+            // connection replaced, does nothing.
+            if (sender != _process) return;
+            int exitCode;
+            // Gives -1 when a disconnect releases the process meanwhile.
+            try { exitCode = ((Process)sender!).ExitCode; } catch (InvalidOperationException) { exitCode = -1; }
             RaiseOutput($"Proceso finalizado (código de salida: {exitCode}).");
 
             bool accidental = _wasConnected && !_isExplicitDisconnect;
             _wasConnected = false;
 
-            DisposeProcess();
+            // An explicit disconnect releases the process itself once its wait for the exit ends.
+            if (!_isExplicitDisconnect) DisposeProcess();
             RaiseState(ConnectionState.Disconnected);
 
             if (accidental)
@@ -563,6 +575,8 @@ namespace VpnClient.Services
             
             try { _streamCts?.Cancel(); } catch { }
             try { _groupTcs?.TrySetCanceled(); } catch { }
+            // Ends openconnect as well, so that closing the program leaves no tunnel running.
+            try { _process?.Kill(true); } catch { }
             
             DisposeProcess();
         }

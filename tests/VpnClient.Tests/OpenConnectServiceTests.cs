@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using VpnClient.Models;
@@ -25,7 +26,7 @@ public sealed class OpenConnectServiceTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        // Dispose no termina openconnect: la interfaz MELSARIX-VPN debe quedar libre.
+        // DisconnectAsync espera a que openconnect termine: la interfaz MELSARIX-VPN debe quedar libre.
         await _service.DisconnectAsync();
         _service.Dispose();
     }
@@ -42,6 +43,7 @@ public sealed class OpenConnectServiceTests : IAsyncLifetime
         Assert.StartsWith(Gateway.AddressPrefix, _service.AssignedIp);
         await Task.Delay(3000);
         Assert.Equal(ConnectionState.Connected, _tunnel.Last);
+        Assert.DoesNotContain(ConnectionState.Error, _tunnel.States);
 
         await _service.DisconnectAsync();
         Assert.Equal(ConnectionState.Disconnected, _tunnel.Last);
@@ -103,6 +105,49 @@ public sealed class OpenConnectServiceTests : IAsyncLifetime
 
         await Gateway.WaitUntil(() => _tunnel.UnexpectedlyDisconnected, "aviso de desconexión imprevista");
         Assert.Equal(ConnectionState.Disconnected, _tunnel.Last);
+    }
+
+    [Fact]
+    public async Task DisposeWhileConnectedEndsOpenconnect()
+    {
+        var before = OpenConnectProcessIds();
+        await _service.ConnectAsync(Gateway.User, Gateway.Password, "MELSARIX");
+        await WaitUntilConnected();
+
+        _service.Dispose();
+
+        await Gateway.WaitUntil(() => !OpenConnectProcessIds().Except(before).Any(), "openconnect terminado");
+    }
+
+    [Fact]
+    public async Task LastLinesOfAnOpenconnectThatQuitsByItselfAreStillParsed()
+    {
+        // La salida estándar de openconnect 9.01 cuando el gateway rechaza la tercera contraseña
+        // y openconnect termina solo: 517 caracteres, más de lo que se lee de una vez. Un hijo la
+        // escribe después de que el proceso termina, como salida que aún espera en la tubería.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var fakeClient = Path.Combine(folder, "openconnect.exe");
+        File.WriteAllText(fakeClient, "#!/bin/sh\n(sleep 0.5; cat <<'FIN'\n" +
+            "POST https://access-gateway.example/\nConnected to 127.0.0.1:443\nSSL negotiation with access-gateway.example\n" +
+            "Connected to HTTPS on access-gateway.example with ciphersuite (TLS1.2)-(ECDHE-SECP256R1)-(RSA-SHA256)-(AES-256-GCM)\n" +
+            "XML POST enabled\nPOST https://access-gateway.example/auth\nXML POST enabled\n" +
+            string.Concat(Enumerable.Repeat("POST https://access-gateway.example/auth\n", 4)) +
+            "Got HTTP response: HTTP/1.1 401 Authentication failed\nFIN\n) &\nexit 1\n");
+        File.SetUnixFileMode(fakeClient, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try
+        {
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
+            await _service.ConnectAsync(Gateway.User, "clave-incorrecta", "MELSARIX");
+
+            await Gateway.WaitUntil(() => _tunnel.States.Contains(ConnectionState.Error), "error de autenticación");
+            Assert.Contains(_tunnel.Output, line => line.EndsWith("Got HTTP response: HTTP/1.1 401 Authentication failed"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(folder, true);
+        }
     }
 
     private static int[] OpenConnectProcessIds() =>

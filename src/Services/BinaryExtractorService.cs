@@ -15,7 +15,7 @@ namespace VpnClient.Services
     public static class BinaryExtractorService
     {
         /// <summary>
-        /// Per-user cache folder. Extraction writes here, and it is the second place searched for
+        /// Per-user cache folder. Extraction writes here, and it is the first place searched for
         /// the executable.
         /// </summary>
         private static readonly string TargetDirectory = Path.Combine(
@@ -28,21 +28,21 @@ namespace VpnClient.Services
 
         /// <summary>
         /// Asegura que los binarios estén presentes y devuelve la ruta absoluta al ejecutable openconnect.exe.
-        /// Extrae primero los recursos embebidos y luego busca en ProgramData, en AppData, en la carpeta del programa y en el PATH.
+        /// Extrae primero los recursos embebidos y luego busca en AppData, en ProgramData, en la carpeta del programa y en el PATH.
         /// </summary>
         public static async Task<string> EnsureBinariesAndGetExecutablePathAsync()
         {
-            // Extraction runs before every lookup so the cached copy matches this build. A copy in
-            // the shared ProgramData folder is still preferred over it.
+            // Extraction runs before every lookup so the cached copy matches this build. It is
+            // preferred over the shared ProgramData folder, where another user may have put a file.
             await ExtractEmbeddedResourcesIfAvailableAsync();
 
-            // 1. Verificar carpeta compartida (ProgramData)
-            var svcExe = Path.Combine("C:\\ProgramData\\MELSARIX_VPN\\openconnect", ExecutableName);
-            if (File.Exists(svcExe)) return svcExe;
-
-            // 2. Verificar AppData (caché de extracciones previas)
+            // 1. Verificar AppData (caché de extracciones previas)
             var appDataExe = Path.Combine(TargetDirectory, ExecutableName);
             if (File.Exists(appDataExe)) return appDataExe;
+
+            // 2. Verificar carpeta compartida (ProgramData)
+            var svcExe = Path.Combine("C:\\ProgramData\\MELSARIX_VPN\\openconnect", ExecutableName);
+            if (File.Exists(svcExe)) return svcExe;
 
             // 3. Verificar carpeta de la aplicación (BaseDirectory) - útil si el usuario coloca los binarios manualmente
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -73,13 +73,14 @@ namespace VpnClient.Services
             foreach (var scriptName in new[] { "vpnc-script-win.js", "vpnc-script.js" })
             {
                 // Each script name is tried in all three folders before the next name, so
-                // vpnc-script-win.js in any folder wins over vpnc-script.js. Unlike the
-                // executable, scripts are not searched for on PATH.
-                var svcPath = Path.Combine("C:\\ProgramData\\MELSARIX_VPN\\openconnect", scriptName);
-                if (File.Exists(svcPath)) return svcPath;
-
+                // vpnc-script-win.js in any folder wins over vpnc-script.js. As for the
+                // executable, the cache comes before ProgramData; scripts are not searched for on
+                // PATH.
                 var appDataPath = Path.Combine(TargetDirectory, scriptName);
                 if (File.Exists(appDataPath)) return appDataPath;
+
+                var svcPath = Path.Combine("C:\\ProgramData\\MELSARIX_VPN\\openconnect", scriptName);
+                if (File.Exists(svcPath)) return svcPath;
 
                 var baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 if (!string.IsNullOrEmpty(baseDir))
@@ -122,6 +123,7 @@ namespace VpnClient.Services
                 if (File.Exists(Path.Combine(folder, ExecutableName))) return;
             }
 
+            var allExtracted = true;
             foreach (var resourceName in resourceNames)
             {
                 try
@@ -143,17 +145,19 @@ namespace VpnClient.Services
                 catch (IOException)
                 {
                     // El archivo está en uso; se omite la actualización de este archivo en esta ocasión.
+                    allExtracted = false;
                 }
                 catch (Exception)
                 {
+                    allExtracted = false;
                 }
             }
 
             try
             {
-                // The marker is written even when some files were skipped, so later runs skip
-                // extraction for as long as the executable exists.
-                File.WriteAllText(versionFile, currentVersion);
+                // The marker is written only when every file was written, so a skipped file is
+                // extracted again on the next run.
+                if (allExtracted) File.WriteAllText(versionFile, currentVersion);
             }
             catch { }
         }

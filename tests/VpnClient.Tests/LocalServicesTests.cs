@@ -78,6 +78,26 @@ public sealed class LocalServicesTests
     }
 
     [Fact]
+    public async Task CachedExecutableIsChosenBeforeTheSharedFolder()
+    {
+        // Fuera de Windows la carpeta compartida de ProgramData es una ruta relativa a la actual.
+        var sharedFolder = Directory.CreateDirectory(@"C:\ProgramData\MELSARIX_VPN\openconnect").FullName;
+        Directory.CreateDirectory(CacheFolder);
+        var cachedExecutable = Path.Combine(CacheFolder, "openconnect.exe");
+        try
+        {
+            File.WriteAllText(Path.Combine(sharedFolder, "openconnect.exe"), "");
+            File.WriteAllText(cachedExecutable, "");
+            Assert.Equal(cachedExecutable, await BinaryExtractorService.EnsureBinariesAndGetExecutablePathAsync());
+        }
+        finally
+        {
+            Directory.Delete(sharedFolder, true);
+            File.Delete(cachedExecutable);
+        }
+    }
+
+    [Fact]
     public void WindowsScriptIsPreferredToThePlainOne()
     {
         Directory.CreateDirectory(CacheFolder);

@@ -32,12 +32,15 @@ namespace VpnClient.Services
         {
             try
             {
-                using var pipe = new NamedPipeClientStream(".", "MELSARIX_VPN_Tunnel_Pipe", PipeDirection.InOut);
+                using var pipe = new NamedPipeClientStream(".", "MELSARIX_VPN_Tunnel_Pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
                 pipe.Connect(timeoutMs);
                 using var writer = new StreamWriter(pipe, Encoding.UTF8, -1, true) { AutoFlush = true };
                 using var reader = new StreamReader(pipe, Encoding.UTF8, true, -1, true);
                 writer.WriteLine("PING");
-                return reader.ReadLine() == "PONG";
+                // The reply gets the same timeout: a service that accepts but never answers gives
+                // false, and closing the pipe ends the pending read.
+                var reply = reader.ReadLineAsync();
+                return reply.Wait(timeoutMs) && reply.Result == "PONG";
             }
             catch
             {
@@ -65,8 +68,15 @@ namespace VpnClient.Services
             _ = Task.Run(() => ReadServiceMessagesLoopAsync(_pipeClient, _listenCts.Token), _listenCts.Token);
 
             // Enviar comando CONNECT
-            await _writer.WriteLineAsync($"CONNECT|{username}|{password}|{group}");
+            await _writer.WriteLineAsync($"CONNECT|{EscapeField(username)}|{EscapeField(password)}|{EscapeField(group)}");
         }
+
+        /// <summary>
+        /// Percent-encodes '%', '|' and line breaks, so a field keeps its place in the line; the
+        /// service decodes it with Uri.UnescapeDataString. Other text is sent unchanged.
+        /// </summary>
+        private static string EscapeField(string value) =>
+            value.Replace("%", "%25").Replace("|", "%7C").Replace("\r", "%0D").Replace("\n", "%0A");
 
         /// <summary>
         /// Also works with no open session; DISCONNECT is sent only if a writer exists, and a write

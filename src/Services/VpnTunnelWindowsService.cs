@@ -60,13 +60,17 @@ public sealed class VpnTunnelWindowsService : ServiceBase
             try
             {
                 var pipeSecurity = new PipeSecurity();
-                // Permitir que cualquier usuario (Everyone, SID S-1-1-0) controle el pipe
+                // Permitir que cualquier usuario (Everyone, SID S-1-1-0) lea y escriba en el pipe.
+                // Only the service's own account (LocalSystem) may create instances, so no other
+                // user can open one and pose as the service.
                 var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 pipeSecurity.AddAccessRule(new PipeAccessRule(everyone, 
-                    PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance | 
+                    PipeAccessRights.ReadData | PipeAccessRights.WriteData | 
                     PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | 
                     PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions, 
                     AccessControlType.Allow));
+                pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                    PipeAccessRights.FullControl, AccessControlType.Allow));
 
                 var server = NamedPipeServerStreamAcl.Create(
                     PipeName, 
@@ -78,7 +82,16 @@ public sealed class VpnTunnelWindowsService : ServiceBase
                     8192,  // outBufferSize
                     pipeSecurity);
 
-                await server.WaitForConnectionAsync(token);
+                try
+                {
+                    await server.WaitForConnectionAsync(token);
+                }
+                catch
+                {
+                    // An instance that never got a client is released here.
+                    server.Dispose();
+                    throw;
+                }
 
                 _ = Task.Run(() => HandleClientSessionAsync(server, token), token);
             }
@@ -125,9 +138,10 @@ public sealed class VpnTunnelWindowsService : ServiceBase
 
                     if (parts.Length >= 4 && _vpnService != null)
                     {
-                        string user = parts[1];
-                        string pass = parts[2];
-                        string group = parts[3];
+                        // VpnTunnelClient percent-encodes '%', '|' and line breaks in each field.
+                        string user = Uri.UnescapeDataString(parts[1]);
+                        string pass = Uri.UnescapeDataString(parts[2]);
+                        string group = Uri.UnescapeDataString(parts[3]);
                         _ = Task.Run(async () =>
                         {
                             try { await _vpnService.ConnectAsync(user, pass, group); }
@@ -142,10 +156,10 @@ public sealed class VpnTunnelWindowsService : ServiceBase
                 }
                 else if (cmd == "SELECT_GROUP")
                 {
-                    if (parts.Length >= 2 && _groupTcs != null)
+                    if (parts.Length >= 2)
                     {
-                        _groupTcs.TrySetResult(parts[1]);
-                        _groupTcs = null;
+                        // Taken and cleared in one step: a group prompt may set it from another thread.
+                        Interlocked.Exchange(ref _groupTcs, null)?.TrySetResult(parts[1]);
                     }
                 }
             }

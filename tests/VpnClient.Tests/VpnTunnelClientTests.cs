@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -57,5 +58,32 @@ public sealed class VpnTunnelClientTests
         Assert.Equal(new[] { (ConnectionState.Connected, (string?)"192.168.77.10") }, states);
         Assert.True(unexpected);
         Assert.Equal(new[] { "MELSARIX", "CGN" }, offeredGroups);
+    }
+
+    [Fact]
+    public async Task SeparatorsInThePasswordReachTheServiceIntact()
+    {
+        await using var server = new NamedPipeServerStream(VpnTunnelWindowsService.PipeName, PipeDirection.InOut, 1,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var client = new VpnTunnelClient();
+        var accepted = server.WaitForConnectionAsync();
+        await client.ConnectAsync("alumno", "Cl4ve|50%", "MELSARIX");
+        await accepted;
+        using var reader = new StreamReader(server, Encoding.UTF8);
+
+        // Separada y decodificada como lo hace VpnTunnelWindowsService con CONNECT.
+        var parts = (await reader.ReadLineAsync(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token))!.Split('|', 4);
+        Assert.Equal(new[] { "CONNECT", "alumno", "Cl4ve|50%", "MELSARIX" }, parts.Select(Uri.UnescapeDataString));
+    }
+
+    [Fact]
+    public async Task AvailabilityCheckGivesUpOnAServiceThatDoesNotAnswer()
+    {
+        await using var server = new NamedPipeServerStream(VpnTunnelWindowsService.PipeName, PipeDirection.InOut, 1,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var accepted = server.WaitForConnectionAsync();
+
+        Assert.False(await Task.Run(() => VpnTunnelClient.IsServiceAvailable(300)).WaitAsync(TimeSpan.FromSeconds(10)));
+        await accepted;
     }
 }

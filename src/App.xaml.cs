@@ -40,8 +40,10 @@ public partial class App : Application
 
         if (e.Args.Contains("--install-service"))
         {
-            // RequestElevatedInstall espera este proceso y muestra su código de salida.
-            Shutdown(VpnTunnelServiceManager.InstallService(out _) ? 0 : 1);
+            // RequestElevatedInstall pasa su id de proceso tras el argumento, espera este proceso y
+            // muestra su código de salida.
+            int.TryParse(e.Args.SkipWhile(a => a != "--install-service").Skip(1).FirstOrDefault(), out var launcherId);
+            Shutdown(VpnTunnelServiceManager.InstallService(out _, launcherId) ? 0 : 1);
             return;
         }
 

@@ -76,9 +76,10 @@ public static class VpnTunnelServiceManager
     }
 
     /// <summary>
-    /// Instala el servicio en modo elevado administrador bajo demanda.
+    /// Instala el servicio en modo elevado administrador bajo demanda. launcherProcessId is the
+    /// window that requested the elevated install and waits for it; it is not closed.
     /// </summary>
-    public static bool InstallService(out string errorMessage)
+    public static bool InstallService(out string errorMessage, int launcherProcessId = 0)
     {
         errorMessage = string.Empty;
         try
@@ -89,7 +90,7 @@ public static class VpnTunnelServiceManager
             int currentPid = Environment.ProcessId;
             foreach (var proc in Process.GetProcessesByName("VpnClient"))
             {
-                if (proc.Id != currentPid)
+                if (proc.Id != currentPid && proc.Id != launcherProcessId)
                 {
                     try { proc.Kill(entireProcessTree: true); proc.WaitForExit(2000); } catch { }
                 }
@@ -193,6 +194,7 @@ public static class VpnTunnelServiceManager
                     RedirectStandardError = true
                 });
                 createProc?.WaitForExit();
+                if (createProc?.ExitCode != 0) throw new InvalidOperationException($"sc.exe create terminó con el código {createProc?.ExitCode}.");
             }
             else
             {
@@ -204,6 +206,7 @@ public static class VpnTunnelServiceManager
                     UseShellExecute = false
                 });
                 configProc?.WaitForExit();
+                if (configProc?.ExitCode != 0) throw new InvalidOperationException($"sc.exe config terminó con el código {configProc?.ExitCode}.");
             }
 
             using var descProc = Process.Start(new ProcessStartInfo
@@ -255,6 +258,7 @@ public static class VpnTunnelServiceManager
                 }
                 catch { }
             }
+            if (!IsServiceRunning()) throw new InvalidOperationException("El servicio no llegó a ejecutarse.");
 
             LogInstall("Servicio instalado e iniciado exitosamente.");
             return true;
@@ -312,7 +316,8 @@ public static class VpnTunnelServiceManager
             var startInfo = new ProcessStartInfo
             {
                 FileName = currentExePath,
-                Arguments = "--install-service",
+                // The installer skips this process when it closes the other VpnClient processes.
+                Arguments = $"--install-service {Environment.ProcessId}",
                 Verb = "runas",
                 UseShellExecute = true
             };
@@ -329,12 +334,14 @@ public static class VpnTunnelServiceManager
             }
 
             if (proc == null) return false;
+            using var elevatedProcess = proc;
 
             if (progressCallback != null)
                 progressCallback("[SISTEMA] Permisos de Administrador concedidos. Instalando servicio...");
 
             /* Monitorear el proceso elevado mientras escribe líneas al log */
-            long lastPos = 0;
+            // A log that could not be deleted above is read from its current end.
+            long lastPos = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
             while (!proc.HasExited)
             {
                 proc.WaitForExit(250);

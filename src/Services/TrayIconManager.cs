@@ -177,7 +177,7 @@ namespace VpnClient.Services
                     // Texto 'VPN' en la parte superior
                     using var font = new System.Drawing.Font("Arial", 8.5f, System.Drawing.FontStyle.Bold);
                     using var textBrush = new SolidBrush(System.Drawing.Color.FromArgb(244, 244, 245));
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     // The text band covers y 4 to 18, above the status dot at y 19 to 27.
                     g.DrawString("VPN", font, textBrush, new RectangleF(0, 4f, 32f, 14f), sf);
 

@@ -459,6 +459,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // is ignored and does not restart the loop.
         _isExplicitDisconnect = true;
         _isReconnecting = false;
+        // Raised here because the state may already be Disconnected, and then the setter below
+        // raises nothing.
+        OnPropertyChanged(nameof(ConnectButtonLabel));
         _reconnectCts?.Cancel();
         _reconnectCts = null;
 
@@ -674,8 +677,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
             // Retries have no attempt limit. The loop stops only on cancellation, on an explicit
             // disconnect, or when ConnectAsync returns without throwing. A failed attempt waits
-            // 5000 before the next one. _isReconnecting is cleared only when a Connected state
-            // arrives, not when ConnectAsync returns.
+            // 5000 before the next one. _isReconnecting is cleared only when a Connected or Error
+            // state arrives, not when ConnectAsync returns.
             while (!token.IsCancellationRequested && !_isExplicitDisconnect)
             {
                 _reconnectAttempts++;
@@ -725,6 +728,16 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         _dispatcher.Invoke(() =>
         {
+            // An Error ends a reconnect: its login reused the saved password, and a one-time code
+            // is spent after one use, so the form unlocks for a new one. The state change below
+            // raises the properties that depend on _isReconnecting.
+            if (state == ConnectionState.Error && _isReconnecting)
+            {
+                _isReconnecting = false;
+                _reconnectAttempts = 0;
+                _reconnectCts?.Cancel();
+            }
+
             // State is applied first, so that the buttons and the visibility properties update
             // before the status text does.
             ConnectionState = state;
@@ -790,6 +803,13 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         _dispatcher.Invoke(() =>
         {
+            if (state == ConnectionState.Error && _isReconnecting)
+            {
+                _isReconnecting = false;
+                _reconnectAttempts = 0;
+                _reconnectCts?.Cancel();
+            }
+
             ConnectionState = state;
 
             if (state == ConnectionState.Connected)

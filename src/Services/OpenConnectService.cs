@@ -231,12 +231,11 @@ namespace VpnClient.Services
                         else
                         {
                             lineBuilder.Append(c);
-                            var currentLine = lineBuilder.ToString();
 
                             // Comprobar si es un prompt interactivo de OpenConnect (finaliza sin salto de línea).
                             // Only at the end of what was read: a prompt is the last thing openconnect
                             // writes before it waits, while a line that merely begins like one goes on.
-                            if (i == bytesRead - 1 && CheckInteractivePrompt(currentLine))
+                            if (i == bytesRead - 1 && CheckInteractivePrompt(lineBuilder.ToString()))
                             {
                                 lineBuilder.Clear();
                             }

@@ -116,7 +116,7 @@ namespace VpnClient.Services
             // Subscribed before Start so that an immediate exit is still reported.
             _process.Exited += OnProcessExited;
             RaiseState(ConnectionState.Connecting);
-            RaiseOutput("Iniciando conexión con access-gateway.example...");
+            RaiseOutput($"Iniciando conexión con {VpnServer}...");
 
             _process.Start();
 
@@ -186,7 +186,7 @@ namespace VpnClient.Services
                 // Runs even when Kill or the wait fails, so the state always ends as Disconnected.
                 DisposeProcess();
                 RaiseState(ConnectionState.Disconnected);
-                RaiseOutput("Desconectado de access-gateway.example");
+                RaiseOutput($"Desconectado de {VpnServer}");
             }
         }
 

@@ -32,7 +32,7 @@ namespace VpnClient.Services
         {
             try
             {
-                using var pipe = new NamedPipeClientStream(".", "MELSARIX_VPN_Tunnel_Pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipe = new NamedPipeClientStream(".", VpnTunnelWindowsService.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 pipe.Connect(timeoutMs);
                 using var writer = new StreamWriter(pipe, Encoding.UTF8, -1, true) { AutoFlush = true };
                 using var reader = new StreamReader(pipe, Encoding.UTF8, true, -1, true);
@@ -57,7 +57,7 @@ namespace VpnClient.Services
             await DisconnectAsync();
 
             _listenCts = new CancellationTokenSource();
-            _pipeClient = new NamedPipeClientStream(".", "MELSARIX_VPN_Tunnel_Pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+            _pipeClient = new NamedPipeClientStream(".", VpnTunnelWindowsService.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             // Connect to service pipe with 3 seconds timeout
             await _pipeClient.ConnectAsync(3000, _listenCts.Token);
 

@@ -84,7 +84,7 @@ public static class VpnTunnelServiceManager
         errorMessage = string.Empty;
         try
         {
-            LogInstall("Iniciando instalación del servicio MELSARIXVpnTunnel...");
+            LogInstall($"Iniciando instalación del servicio {ServiceName}...");
 
             /* 1. Terminar procesos previos locales para liberar handles de archivos bloqueados */
             int currentPid = Environment.ProcessId;
@@ -103,7 +103,7 @@ public static class VpnTunnelServiceManager
             /* 2. Detener servicio antiguo si existe y esperar a que se detenga por completo */
             if (IsServiceInstalled())
             {
-                LogInstall("Deteniendo servicio previo MELSARIXVpnTunnel...");
+                LogInstall($"Deteniendo servicio previo {ServiceName}...");
                 try
                 {
                     using (var sc = new ServiceController(ServiceName))
@@ -212,7 +212,7 @@ public static class VpnTunnelServiceManager
             using var descProc = Process.Start(new ProcessStartInfo
             {
                 FileName = "sc.exe",
-                Arguments = "description MELSARIXVpnTunnel \"Servicio de conexion VPN institucional MELSARIX para usuarios sin privilegios\"",
+                Arguments = $"description {ServiceName} \"Servicio de conexion VPN institucional MELSARIX para usuarios sin privilegios\"",
                 CreateNoWindow = true,
                 UseShellExecute = false
             });
@@ -225,7 +225,7 @@ public static class VpnTunnelServiceManager
                 using var accessProc = Process.Start(new ProcessStartInfo
                 {
                     FileName = "sc.exe",
-                    Arguments = "sdset MELSARIXVpnTunnel \"D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPDTLOCRRC;;;AU)(A;;CCLCSWRPWPDTLOCRRC;;;IU)\"",
+                    Arguments = $"sdset {ServiceName} \"D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPDTLOCRRC;;;AU)(A;;CCLCSWRPWPDTLOCRRC;;;IU)\"",
                     CreateNoWindow = true,
                     UseShellExecute = false
                 });
@@ -234,13 +234,13 @@ public static class VpnTunnelServiceManager
             catch { }
 
             /* 5. Iniciar servicio */
-            LogInstall("Iniciando servicio MELSARIXVpnTunnel...");
+            LogInstall($"Iniciando servicio {ServiceName}...");
             if (!IsServiceRunning())
             {
                 using var startProc = Process.Start(new ProcessStartInfo
                 {
                     FileName = "sc.exe",
-                    Arguments = "start MELSARIXVpnTunnel",
+                    Arguments = $"start {ServiceName}",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -276,11 +276,11 @@ public static class VpnTunnelServiceManager
         errorMessage = string.Empty;
         try
         {
-            using (var proc = Process.Start(new ProcessStartInfo { FileName = "sc.exe", Arguments = "stop MELSARIXVpnTunnel", CreateNoWindow = true, UseShellExecute = false }))
+            using (var proc = Process.Start(new ProcessStartInfo { FileName = "sc.exe", Arguments = $"stop {ServiceName}", CreateNoWindow = true, UseShellExecute = false }))
             {
                 proc?.WaitForExit();
             }
-            using (var proc = Process.Start(new ProcessStartInfo { FileName = "sc.exe", Arguments = "delete MELSARIXVpnTunnel", CreateNoWindow = true, UseShellExecute = false }))
+            using (var proc = Process.Start(new ProcessStartInfo { FileName = "sc.exe", Arguments = $"delete {ServiceName}", CreateNoWindow = true, UseShellExecute = false }))
             {
                 proc?.WaitForExit();
             }

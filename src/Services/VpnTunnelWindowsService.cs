@@ -23,7 +23,7 @@ public sealed class VpnTunnelWindowsService : ServiceBase
 
     public VpnTunnelWindowsService()
     {
-        ServiceName = "MELSARIXVpnTunnel";
+        ServiceName = VpnTunnelServiceManager.ServiceName;
         CanStop = true;
         CanShutdown = true;
     }

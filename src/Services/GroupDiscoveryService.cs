@@ -14,7 +14,7 @@ namespace VpnClient.Services
         /// Fallback list used when the portal cannot be read. Value is what is sent as the group
         /// and DisplayName is what is shown; they differ for "CGN-Sistemas-AIT".
         /// </summary>
-        public static List<TunnelGroup> GetDefaultRealGroups()
+        public static List<TunnelGroup> GetDefaultGroups()
         {
             return new List<TunnelGroup>
             {
@@ -81,7 +81,7 @@ namespace VpnClient.Services
                 // retornar silenciosamente los grupos estáticos.
             }
 
-            return GetDefaultRealGroups();
+            return GetDefaultGroups();
         }
     }
 }

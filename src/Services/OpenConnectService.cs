@@ -204,10 +204,10 @@ namespace VpnClient.Services
             {
                 while (!token.IsCancellationRequested)
                 {
-                    var bytesRead = await reader.ReadAsync(buffer, 0, buffer.Length);
-                    if (bytesRead <= 0) break;
+                    var charsRead = await reader.ReadAsync(buffer, 0, buffer.Length);
+                    if (charsRead <= 0) break;
 
-                    for (int i = 0; i < bytesRead; i++)
+                    for (int i = 0; i < charsRead; i++)
                     {
                         var c = buffer[i];
                         // CR is dropped so that both CRLF and LF end a line. A lone CR never ends
@@ -235,7 +235,7 @@ namespace VpnClient.Services
                             // Comprobar si es un prompt interactivo de OpenConnect (finaliza sin salto de línea).
                             // Only at the end of what was read: a prompt is the last thing openconnect
                             // writes before it waits, while a line that merely begins like one goes on.
-                            if (i == bytesRead - 1 && CheckInteractivePrompt(lineBuilder.ToString()))
+                            if (i == charsRead - 1 && CheckInteractivePrompt(lineBuilder.ToString()))
                             {
                                 lineBuilder.Clear();
                             }

@@ -98,7 +98,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private void InitializeGroupsAndSettings()
     {
         // 1. Cargar grupos predeterminados
-        var defaultGroups = GroupDiscoveryService.GetDefaultRealGroups();
+        var defaultGroups = GroupDiscoveryService.GetDefaultGroups();
         foreach (var g in defaultGroups)
         {
             TunnelGroups.Add(g);

@@ -51,7 +51,7 @@ public sealed class LocalServicesTests
         var groups = await GroupDiscoveryService.FetchServerGroupsAsync();
 
         Assert.Equal(
-            GroupDiscoveryService.GetDefaultRealGroups().Select(g => (g.DisplayName, g.Value)),
+            GroupDiscoveryService.GetDefaultGroups().Select(g => (g.DisplayName, g.Value)),
             groups.Select(g => (g.DisplayName, g.Value)));
     }
 

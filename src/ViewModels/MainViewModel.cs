@@ -50,7 +50,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     /// answers the prompt. It is cancelled on disconnect and nulled after use, so a second confirm
     /// or cancel does nothing.
     /// </summary>
-    private System.Threading.Tasks.TaskCompletionSource<string>? _currentGroupTcs;
+    private TaskCompletionSource<string>? _currentGroupTcs;
     /// <summary>
     /// Set by a user disconnect and by Dispose, and cleared only when a manual connect starts.
     /// While it is set, drop notifications are ignored and any running reconnect loop stops at its
@@ -88,7 +88,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         // Suscribir al cliente de servicio IPC
         _tunnelClient.OutputReceived += OnOutputReceived;
-        _tunnelClient.StateChanged += (st, ip) => OnTunnelClientStateChanged(st, ip);
+        _tunnelClient.StateChanged += OnTunnelClientStateChanged;
         _tunnelClient.UnexpectedlyDisconnected += OnUnexpectedlyDisconnected;
         _tunnelClient.GroupPromptReceived += OnGroupPromptReceived;
 
@@ -143,7 +143,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
 
         // 3. Detección dinámica de grupos del servidor en segundo plano
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var dynamicGroups = await GroupDiscoveryService.FetchServerGroupsAsync();
             _dispatcher.Invoke(() =>
@@ -368,7 +368,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 {
                     UpdateStatus("Configurando servicio de red...", ConnectionState.Connecting);
                     AppendLog("[SISTEMA] Solicitando permisos para instalar servicio de red...");
-                    var installed = await System.Threading.Tasks.Task.Run(() =>
+                    var installed = await Task.Run(() =>
                         VpnTunnelServiceManager.RequestElevatedInstall(msg => _dispatcher.Invoke(() => AppendLog(msg))));
 
                     if (installed && VpnTunnelClient.IsServiceAvailable(800))
@@ -513,7 +513,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // Ejecutando como Admin: configurar servicio automáticamente para el usuario
             if (!VpnTunnelServiceManager.IsServiceRunning())
             {
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
                     VpnTunnelServiceManager.InstallService(out _);
                 });
@@ -532,7 +532,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (VpnTunnelServiceManager.IsServiceInstalled() && !VpnTunnelServiceManager.IsServiceRunning())
         {
             // Servicio está instalado pero no corriendo: intentar iniciar silenciosamente sin UAC
-            var started = await System.Threading.Tasks.Task.Run(() => VpnTunnelServiceManager.TryStartService());
+            var started = await Task.Run(() => VpnTunnelServiceManager.TryStartService());
             if (started && VpnTunnelClient.IsServiceAvailable(800))
             {
                 _useServiceMode = true;
@@ -556,7 +556,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             UpdateStatus("Configurando servicio de red...", ConnectionState.Connecting);
             AppendLog("[SISTEMA] Solicitando permisos de Administrador para configuración inicial...");
 
-            var installed = await System.Threading.Tasks.Task.Run(() =>
+            var installed = await Task.Run(() =>
                 VpnTunnelServiceManager.RequestElevatedInstall(msg => _dispatcher.Invoke(() => AppendLog(msg))));
 
             // IsBusy is released before the result is checked, so the form unlocks whether or not
@@ -595,7 +595,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         try
         {
-            var installed = await System.Threading.Tasks.Task.Run(() =>
+            var installed = await Task.Run(() =>
                 VpnTunnelServiceManager.RequestElevatedInstall(msg => _dispatcher.Invoke(() => AppendLog(msg))));
 
             if (installed && VpnTunnelClient.IsServiceAvailable(800))
@@ -658,7 +658,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(CanDisconnect));
         OnPropertyChanged(nameof(ConnectButtonLabel));
 
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             // The countdown runs 3, 2, 1 with a 1000 delay each, so the first attempt starts about
             // three seconds after the drop. Cancelling during a delay throws out of Task.Delay,
@@ -672,7 +672,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                     StatusText = $"Conexión perdida. Reconectando en {countdown}s...";
                 });
                 
-                await System.Threading.Tasks.Task.Delay(1000, token);
+                await Task.Delay(1000, token);
             }
 
             // Retries have no attempt limit. The loop stops only on cancellation, on an explicit
@@ -710,7 +710,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                         AppendLog("[AUTO-RECONEXIÓN FALLIDA] " + ex.Message);
                         StatusText = $"Fallo al reconectar. Reintentando en 5s (intento {_reconnectAttempts})...";
                     });
-                    await System.Threading.Tasks.Task.Delay(5000, token);
+                    await Task.Delay(5000, token);
                 }
             }
         }, token);
@@ -724,7 +724,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         });
     }
 
-    private void OnTunnelClientStateChanged(ConnectionState state, string ip)
+    private void OnTunnelClientStateChanged(ConnectionState state, string? ip)
     {
         _dispatcher.Invoke(() =>
         {
@@ -865,7 +865,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     /// discovered entries. The first offered group is preselected. With an empty list the previous
     /// selection stays.
     /// </summary>
-    private void OnGroupPromptReceived(List<string> groups, System.Threading.Tasks.TaskCompletionSource<string> tcs)
+    private void OnGroupPromptReceived(List<string> groups, TaskCompletionSource<string> tcs)
     {
         _dispatcher.Invoke(() =>
         {

@@ -48,12 +48,12 @@ namespace VpnClient.Services
             _statusItem = new ToolStripMenuItem("Estado: Desconectado")
             {
                 Enabled = false,
-                Font = new System.Drawing.Font("Segoe UI", 9f, System.Drawing.FontStyle.Bold)
+                Font = new Font("Segoe UI", 9f, FontStyle.Bold)
             };
 
             _openItem = new ToolStripMenuItem("Abrir VPN MELSARIX", null, (_, _) => OpenWindowRequested?.Invoke())
             {
-                Font = new System.Drawing.Font("Segoe UI", 9f, System.Drawing.FontStyle.Regular)
+                Font = new Font("Segoe UI", 9f, FontStyle.Regular)
             };
 
             _consoleItem = new ToolStripMenuItem("Consola de registro", null, (_, _) => OpenConsoleRequested?.Invoke());
@@ -164,19 +164,19 @@ namespace VpnClient.Services
                 using (var g = Graphics.FromImage(bmp))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                    g.Clear(System.Drawing.Color.Transparent);
+                    g.Clear(Color.Transparent);
 
                     // Fondo del escudo/plaqueta Zinc 950
-                    using var bgBrush = new SolidBrush(System.Drawing.Color.FromArgb(18, 19, 22));
-                    using var borderPen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(63, 63, 70), 1.5f);
+                    using var bgBrush = new SolidBrush(Color.FromArgb(18, 19, 22));
+                    using var borderPen = new Pen(Color.FromArgb(63, 63, 70), 1.5f);
                     // The plate spans 2 to 30 inside the 32-pixel canvas, leaving room for the 1.5
                     // px pen; radius 5 gives 10x10 corner arcs.
                     g.FillRoundedRectangle(bgBrush, 2f, 2f, 28f, 28f, 5f);
                     g.DrawRoundedRectangle(borderPen, 2f, 2f, 28f, 28f, 5f);
 
                     // Texto 'VPN' en la parte superior
-                    using var font = new System.Drawing.Font("Arial", 8.5f, System.Drawing.FontStyle.Bold);
-                    using var textBrush = new SolidBrush(System.Drawing.Color.FromArgb(244, 244, 245));
+                    using var font = new Font("Arial", 8.5f, FontStyle.Bold);
+                    using var textBrush = new SolidBrush(Color.FromArgb(244, 244, 245));
                     using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     // The text band covers y 4 to 18, above the status dot at y 19 to 27.
                     g.DrawString("VPN", font, textBrush, new RectangleF(0, 4f, 32f, 14f), sf);
@@ -193,7 +193,7 @@ namespace VpnClient.Services
                 // that survives DestroyIcon releasing the handle in finally.
                 try
                 {
-                    using var iconFromHandle = System.Drawing.Icon.FromHandle(hIcon);
+                    using var iconFromHandle = Icon.FromHandle(hIcon);
                     var oldIcon = _currentIcon;
                     _currentIcon = (Icon)iconFromHandle.Clone();
                     _notifyIcon.Icon = _currentIcon;
@@ -228,13 +228,13 @@ namespace VpnClient.Services
     /// </summary>
     internal static class GraphicsExtensions
     {
-        public static void FillRoundedRectangle(this System.Drawing.Graphics g, System.Drawing.Brush brush, float x, float y, float width, float height, float radius)
+        public static void FillRoundedRectangle(this Graphics g, Brush brush, float x, float y, float width, float height, float radius)
         {
             using var path = CreateRoundedRectanglePath(x, y, width, height, radius);
             g.FillPath(brush, path);
         }
 
-        public static void DrawRoundedRectangle(this System.Drawing.Graphics g, System.Drawing.Pen pen, float x, float y, float width, float height, float radius)
+        public static void DrawRoundedRectangle(this Graphics g, Pen pen, float x, float y, float width, float height, float radius)
         {
             using var path = CreateRoundedRectanglePath(x, y, width, height, radius);
             g.DrawPath(pen, path);

@@ -18,7 +18,6 @@ namespace VpnClient.Services
         private StreamWriter? _writer;
         private CancellationTokenSource? _listenCts;
         private bool _disposed;
-        private TaskCompletionSource<string>? _pendingGroupTcs;
 
         public event Action<string>? OutputReceived;
         public event Action<ConnectionState, string?>? StateChanged;
@@ -166,7 +165,6 @@ namespace VpnClient.Services
                             // Events in this loop are raised on the background reader thread, so
                             // UI handlers must marshal to their own thread.
                             var tcs = new TaskCompletionSource<string>();
-                            _pendingGroupTcs = tcs;
                             
                             // Despachar prompt de selección de grupo a la interfaz gráfica
                             GroupPromptReceived?.Invoke(options, tcs);

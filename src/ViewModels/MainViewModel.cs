@@ -716,6 +716,19 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }, token);
     }
 
+    /// <summary>
+    /// An Error ends a reconnect: its login reused the saved password, and a one-time code is
+    /// spent after one use, so the form unlocks for a new one. The state change that follows
+    /// raises the properties that depend on _isReconnecting.
+    /// </summary>
+    private void EndReconnectOnError(ConnectionState state)
+    {
+        if (state != ConnectionState.Error || !_isReconnecting) return;
+        _isReconnecting = false;
+        _reconnectAttempts = 0;
+        _reconnectCts?.Cancel();
+    }
+
     private void OnOutputReceived(string message)
     {
         _dispatcher.Invoke(() =>
@@ -728,15 +741,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         _dispatcher.Invoke(() =>
         {
-            // An Error ends a reconnect: its login reused the saved password, and a one-time code
-            // is spent after one use, so the form unlocks for a new one. The state change below
-            // raises the properties that depend on _isReconnecting.
-            if (state == ConnectionState.Error && _isReconnecting)
-            {
-                _isReconnecting = false;
-                _reconnectAttempts = 0;
-                _reconnectCts?.Cancel();
-            }
+            EndReconnectOnError(state);
 
             // State is applied first, so that the buttons and the visibility properties update
             // before the status text does.
@@ -803,12 +808,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         _dispatcher.Invoke(() =>
         {
-            if (state == ConnectionState.Error && _isReconnecting)
-            {
-                _isReconnecting = false;
-                _reconnectAttempts = 0;
-                _reconnectCts?.Cancel();
-            }
+            EndReconnectOnError(state);
 
             ConnectionState = state;
 
